@@ -571,8 +571,8 @@ namespace NotificationWS
 
         #region GET DICTIONARY PROP
         /// <summary>
-        /// Results go into "dictionaryentries". ElementName, Entity and CrmLayoutElementId are sent
-        /// under the same condition as Fields, so they are included only when Fields is non-empty.
+        /// Results go into "dictionaryentries". ElementName, Entity and CrmLayoutElementId, like
+        /// Fields, Filter and OrderBy, are each sent only when non-empty.
         /// </summary>
         public System.Data.DataSet GetDictionaryListGFilter(string ElementName, string Entity, string CrmLayoutElementId, string Fields, string Filter, string OrderBy)
         {
@@ -589,7 +589,7 @@ namespace NotificationWS
 
                     System.Data.SqlClient.SqlParameter param = new System.Data.SqlClient.SqlParameter();
 
-                    if (!string.IsNullOrEmpty(Fields)) {
+                    if (!string.IsNullOrEmpty(ElementName)) {
                         param = new System.Data.SqlClient.SqlParameter();
                         param.ParameterName = "@ElementName";
                         param.SqlDbType = System.Data.SqlDbType.NVarChar;
@@ -597,7 +597,7 @@ namespace NotificationWS
                         cmd.Parameters["@ElementName"].Value = ElementName;
                     }
 
-                    if (!string.IsNullOrEmpty(Fields)) {
+                    if (!string.IsNullOrEmpty(Entity)) {
                         param = new System.Data.SqlClient.SqlParameter();
                         param.ParameterName = "@Entity";
                         param.SqlDbType = System.Data.SqlDbType.NVarChar;
@@ -605,7 +605,7 @@ namespace NotificationWS
                         cmd.Parameters["@Entity"].Value = Entity;
                     }
                     
-                    if (!string.IsNullOrEmpty(Fields)) {
+                    if (!string.IsNullOrEmpty(CrmLayoutElementId)) {
                         param = new System.Data.SqlClient.SqlParameter();
                         param.ParameterName = "@CrmLayoutElementId";
                         param.SqlDbType = System.Data.SqlDbType.NVarChar;
