@@ -116,7 +116,7 @@ EXEC_ARGUMENT = re.compile(r"\s*@(\w+)\s*=\s*'((?:[^']|'')*)'\s*(?:,|$)", re.S)
 
 PLP_NULL = 0xFFFFFFFFFFFFFFFF
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # SQL_Latin1_General_CP1_CI_AS
-GUID, INTN, BITN, FLTN, VARBINARY, VARCHAR, NVARCHAR = 0x24, 0x26, 0x68, 0x6D, 0xA5, 0xA7, 0xE7
+GUID, INTN, BITN, VARBINARY, VARCHAR, NVARCHAR = 0x24, 0x26, 0x68, 0xA5, 0xA7, 0xE7
 DONE_MORE, DONE_ERROR, DONE_COUNT, DONE_ATTN = 0x01, 0x02, 0x10, 0x20
 
 
@@ -140,7 +140,7 @@ def error(message):
 
 def read_type_info(data, pos):
     kind = data[pos]
-    if kind in (GUID, INTN, BITN, FLTN):
+    if kind in (GUID, INTN, BITN):
         return data[pos:pos + 2], pos + 2
     if kind == VARBINARY:
         return data[pos:pos + 3], pos + 3
@@ -152,15 +152,13 @@ def read_type_info(data, pos):
 def read_value(data, pos, type_info):
     """Reads one parameter value, as the Python value it is kept as."""
     kind = type_info[0]
-    if kind in (GUID, INTN, BITN, FLTN):
+    if kind in (GUID, INTN, BITN):
         size = data[pos]
         raw, pos = data[pos + 1:pos + 1 + size], pos + 1 + size
         if not size:
             return None, pos
         if kind == GUID:
             return str(uuid.UUID(bytes_le=bytes(raw))), pos
-        if kind == FLTN:
-            return struct.unpack("<d" if size == 8 else "<f", raw)[0], pos
         return int.from_bytes(raw, "little", signed=kind == INTN), pos
     if struct.unpack_from("<H", type_info, 1)[0] == 0xFFFF:  # (max): chunks (PLP)
         total, pos = struct.unpack_from("<Q", data, pos)[0], pos + 8
@@ -186,12 +184,10 @@ def write_value(type_info, value):
     """Writes a value in the type that type_info declares: output parameters come back typed so."""
     kind = type_info[0]
     if value is None:
-        return b"\x00" if kind in (GUID, INTN, BITN, FLTN) else (
+        return b"\x00" if kind in (GUID, INTN, BITN) else (
             struct.pack("<Q", PLP_NULL) if type_info[1:3] == b"\xff\xff" else b"\xff\xff")
     if kind == GUID:
         return b"\x10" + uuid.UUID(str(value)).bytes_le
-    if kind == FLTN:
-        return b"\x08" + struct.pack("<d", value)
     if kind in (INTN, BITN):
         return bytes([type_info[1]]) + int(value).to_bytes(type_info[1], "little", signed=True)
     raw = value.encode("utf-16-le" if kind == NVARCHAR else "cp1252") if isinstance(value, str) else value
@@ -208,8 +204,6 @@ def result_set(cursor):
         values = [row[i] for row in rows if row[i] is not None]
         if values and all(isinstance(v, int) for v in values):
             types.append(bytes([INTN, 8]))
-        elif values and all(isinstance(v, (int, float)) for v in values):
-            types.append(bytes([FLTN, 8]))
         elif values and all(isinstance(v, bytes) for v in values):
             types.append(bytes([VARBINARY, 0xFF, 0xFF]))
         else:
@@ -292,7 +286,7 @@ class Session(socketserver.BaseRequestHandler):
     def batch(self, payload):
         text = payload[struct.unpack_from("<I", payload)[0]:].decode("utf-16-le")
         call = EXEC.match(text)
-        if call and call.group(1).lower() in PROCEDURES:
+        if call:
             arguments, rest = {}, call.group(2)
             while rest.strip():
                 argument = EXEC_ARGUMENT.match(rest)
